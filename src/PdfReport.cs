@@ -1,0 +1,344 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+
+namespace SerialMon
+{
+    /// <summary>
+    /// Writes a small, dependency-free PDF report: a cover page (title, session details,
+    /// statistics, and the chart as a vector-free raster image) followed by the recorded data
+    /// table. The PDF is assembled by hand - the format is a few text operators - which keeps the
+    /// tool self-contained. Text is limited to the extended-ASCII range (the standard 14 readers'
+    /// fonts only cover WinAnsi).
+    /// </summary>
+    internal class PdfReport
+    {
+        private const double PW = 595.28, PH = 841.89; // A4, points
+        private const double M = 40;
+        private readonly List<StringBuilder> pages = new();
+        private StringBuilder cur = null!;
+        private byte[] image;    // chart, 3 bytes/pixel
+        private int imageW, imageH;
+
+        private void NewPage()
+        {
+            cur = new StringBuilder();
+            pages.Add(cur);
+        }
+
+        /// <summary>
+        /// PDF numbers need '.' and no exponent. Two decimals are enough for points and colours, so
+        /// 841.89 stays "841.89" and 0.051 prints as "0.05".
+        /// </summary>
+        private static string N(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Text is painted with the fill colour, so each Text call uses the last Fill.
+        /// </summary>
+        private void Fill(double r, double g, double b) => cur.Append(N(r)).Append(' ').Append(N(g)).Append(' ').Append(N(b)).Append(" rg\n");
+        private void Stroke(double r, double g, double b) => cur.Append(N(r)).Append(' ').Append(N(g)).Append(' ').Append(N(b)).Append(" RG\n");
+
+        // PDF's origin is bottom-left; the code works in top-left points, so every coordinate
+        // is flipped here.
+        private void Rect(double x, double y, double w, double h, bool fill)
+            => cur.Append(N(x)).Append(' ').Append(N(PH - y - h)).Append(' ').Append(N(w)).Append(' ').Append(N(h)).Append(fill ? " re f\n" : " re S\n");
+
+        /// <summary>
+        /// Only the y values are flipped, as in Rect. The w operator sets the stroke width before
+        /// the path is drawn.
+        /// </summary>
+        private void Line(double x1, double y1, double x2, double y2, double width)
+            => cur.Append(N(width)).Append(" w ").Append(N(x1)).Append(' ').Append(N(PH - y1)).Append(" m ").Append(N(x2)).Append(' ').Append(N(PH - y2)).Append(" l S\n");
+
+        /// <summary>
+        /// Each call opens its own BT/ET block, which resets the text matrix, so Td places the
+        /// baseline at absolute (x, y).
+        /// </summary>
+        private void Text(double x, double y, string font, double size, string s)
+            => cur.Append("BT /").Append(font).Append(' ').Append(N(size)).Append(" Tf ").Append(N(x)).Append(' ').Append(N(PH - y))
+                .Append(" Td (").Append(Esc(s)).Append(") Tj ET\n");
+
+        /// <summary>Escapes PDF string syntax and maps characters out of WinAnsi to '?'.</summary>
+        private static string Esc(string s)
+        {
+            var b = new StringBuilder();
+            foreach (char c in s)
+            {
+                // Parentheses and backslashes delimit PDF literal strings, so they are escaped so
+                // that a label cannot end the string early.
+                if (c == '(' || c == ')' || c == '\\') { b.Append('\\').Append(c); continue; }
+                if (c == 'µ') { b.Append('µ'); continue; } // 0xB5 in WinAnsi
+                // Control characters, including tab and newline, and anything above 255 become
+                // '?', so every Tj stays one line of WinAnsi bytes.
+                if (c < 32 || c > 255) { b.Append('?'); continue; }
+                b.Append(c);
+            }
+            return b.ToString();
+        }
+
+        /// <summary>Rough string width - the standard fonts are close to these averages, and exact
+        /// extents are not needed when nothing has to fit a fixed column.</summary>
+        private static double Width(string s, double size, bool mono) => s.Length * size * (mono ? 0.6 : 0.52);
+
+        private void Header(string title, string subtitle)
+        {
+            Fill(0.051, 0.082, 0.075);
+            Rect(0, 0, PW, 78, true);
+            Fill(0.043, 0.49, 0.306);
+            Rect(M, 22, 34, 34, true);
+            Fill(0.369, 0.949, 0.659);
+            Text(47, 44, "F2", 13, "LW");
+            Fill(1, 1, 1);
+            Text(88, 38, "F2", 17, title);
+            Fill(0.702, 0.769, 0.741);
+            Text(88, 56, "F1", 10, subtitle);
+        }
+
+        private void Footer(int page, int total)
+        {
+            Stroke(0.89, 0.914, 0.902);
+            Line(M, PH - 36, PW - M, PH - 36, 0.6);
+            Fill(0.408, 0.459, 0.439);
+            Text(M, PH - 22, "F1", 8.5, "Generated by SerialWizard - a free tool from jalnelio.com");
+            string p = "Page " + page + " of " + total;
+            // Right-aligns by the estimated width. For example, "Page 1 of 3" at 8.5 pt is 11 ×
+            // 8.5 × 0.52 ≈ 48.6 pt.
+            Text(PW - M - Width(p, 8.5, false), PH - 22, "F1", 8.5, p);
+        }
+
+        public static void Write(string path, PlotData data, string source, byte[] chartRgb, int chartW, int chartH)
+        {
+            var r = new PdfReport { image = chartRgb, imageW = chartW, imageH = chartH };
+            r.Build(data, source);
+            r.Save(path);
+        }
+
+        private void Build(PlotData data, string source)
+        {
+            // [a, b) is treated as half-open: the last row is b - 1. An empty range falls back to
+            // now, which gives a zero duration.
+            data.ExportRange(out int a, out int b);
+            var start = a < b ? data.Rows[a].Time : DateTime.Now;
+            var end = a < b ? data.Rows[b - 1].Time : start;
+
+            // Only series with at least one non-NaN value in the range are reported. A row may
+            // hold fewer values than there are series.
+            var vis = new List<int>();
+            for (int s = 0; s < data.Series.Count; s++)
+            {
+                for (int i = a; i < b; i++)
+                    if (s < data.Rows[i].Values.Length && !double.IsNaN(data.Rows[i].Values[s])) { vis.Add(s); break; }
+            }
+
+            NewPage();
+            Header("Serial data report", "SerialWizard  -  " + start.ToString("d MMMM yyyy, HH:mm", CultureInfo.InvariantCulture));
+            double y = 112;
+            var info = new (string, string)[]
+            {
+                ("Source", source),
+                ("Recorded", start.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "  to  " + end.ToString("HH:mm:ss", CultureInfo.InvariantCulture)),
+                ("Duration", FormatDuration(end - start)),
+                ("Samples", (b - a).ToString("N0", CultureInfo.InvariantCulture) + " lines, " + vis.Count + " series")
+            };
+            foreach (var (k, v) in info)
+            {
+                Fill(0.408, 0.459, 0.439);
+                Text(M, y, "F1", 9.5, k.ToUpperInvariant());
+                Fill(0.051, 0.082, 0.075);
+                Text(120, y, "F1", 10.5, v);
+                y += 17;
+            }
+            y += 10;
+
+            double iw = PW - 2 * M;
+            // Keeps the chart's aspect ratio across the full text width. For example, 1000×400
+            // pixels gives 515.28 × 206.11 pt. imageW must not be zero.
+            double ih = iw * imageH / imageW;
+            Stroke(0.835, 0.871, 0.851);
+            Rect(M - 0.5, y - 0.5, iw + 1, ih + 1, false);
+            // The image is drawn into the unit square, so cm scales it to iw×ih with its
+            // lower-left corner at the flipped y. q/Q keeps this transform from affecting later
+            // drawing.
+            cur.Append("q ").Append(N(iw)).Append(" 0 0 ").Append(N(ih)).Append(' ').Append(N(M)).Append(' ')
+                .Append(N(PH - y - ih)).Append(" cm /Im1 Do Q\n");
+            y += ih + 28;
+
+            // statistics over the exported range
+            Fill(0.043, 0.49, 0.306);
+            Text(M, y, "F3", 10, "01");
+            Fill(0.051, 0.082, 0.075);
+            Text(62, y, "F2", 12, "Statistics");
+            y += 18;
+            var cols = new double[] { M, 210, 285, 360, 435, 510 };
+            var head = new string[] { "Series", "Min", "Max", "Mean", "Last", "Samples" };
+            Fill(0.969, 0.976, 0.973);
+            Rect(M, y - 12, iw, 18, true);
+            Fill(0.361, 0.42, 0.4);
+            for (int c = 0; c < head.Length; c++) Text(cols[c] + 4, y, "F2", 8.5, head[c].ToUpperInvariant());
+            y += 18;
+            foreach (var s in vis)
+            {
+                // The statistics table stays on the cover page. Series that would reach the footer
+                // area are left out of it.
+                if (y > PH - 70) break;
+                // Every series in vis has at least one value in the range, so min and max are
+                // always replaced. Math.Max(1, n) below only guards the division.
+                double min = double.MaxValue, max = double.MinValue, sum = 0, last = double.NaN;
+                int n = 0;
+                for (int i = a; i < b; i++)
+                {
+                    var vals = data.Rows[i].Values;
+                    if (s < vals.Length && !double.IsNaN(vals[s]))
+                    {
+                        double v = vals[s];
+                        min = Math.Min(min, v); max = Math.Max(max, v); sum += v; n++; last = v;
+                    }
+                }
+                var c32 = PlotData.PrintPalette[s % PlotData.PrintPalette.Length];
+                // The palette entry holds the colour as 0xRRGGBB in its low 24 bits. Series
+                // indexes beyond the palette wrap around.
+                Fill(((c32 >> 16) & 0xFF) / 255.0, ((c32 >> 8) & 0xFF) / 255.0, (c32 & 0xFF) / 255.0);
+                Rect(cols[0] + 4, y - 7, 7, 7, true);
+                Fill(0.051, 0.082, 0.075);
+                Text(cols[0] + 16, y, "F1", 9.5, Trim(data.Series[s].Label, 30));
+                var cells = new string[] { PlotData.Fmt(Round(min)), PlotData.Fmt(Round(max)), PlotData.Fmt(Round(sum / Math.Max(1, n))), PlotData.Fmt(last), n.ToString("N0", CultureInfo.InvariantCulture) };
+                for (int c = 0; c < cells.Length; c++) Text(cols[c + 1] + 4, y, "F3", 9.5 - 0.5, cells[c]);
+                Stroke(0.941, 0.957, 0.949);
+                Line(M, y + 6, PW - M, y + 6, 0.5);
+                y += 17;
+            }
+
+            // data table: up to 4000 rows, first 6 visible series plus time. CSV export has the rest.
+            int rows = Math.Min(b - a, 4000);
+            var cols2 = vis.Count > 6 ? vis.GetRange(0, 6) : vis;
+            int perPage = 46;
+            for (int start2 = 0; start2 < rows; start2 += perPage)
+            {
+                NewPage();
+                Header("Recorded data", source);
+                // On the first data page the section heading takes 20 pt. The last of 46 rows then
+                // sits at 108 + 20 + 16 + 45 × 14 = 774, above the footer rule at PH - 36.
+                y = 108;
+                if (start2 == 0)
+                {
+                    Fill(0.043, 0.49, 0.306);
+                    Text(M, y, "F3", 10, "02");
+                    Fill(0.051, 0.082, 0.075);
+                    Text(62, y, "F2", 12, "Data");
+                    Fill(0.408, 0.459, 0.439);
+                    string note = (b - a > 4000 ? "First " + 4000.ToString("N0") + " of " + (b - a).ToString("N0") + " rows. " : "") +
+                                  (vis.Count > 6 ? "First 6 series shown. " : "") + "Full data is in the CSV export.";
+                    Text(110, y, "F1", 8.5, note);
+                    y += 20;
+                }
+                // 120 pt is reserved for the time column. With 6 series each column gets (515.28 -
+                // 120) / 6 ≈ 65.9 pt, so headers are cut to 14 characters.
+                double cw = (iw - 120) / Math.Max(1, cols2.Count);
+                Fill(0.969, 0.976, 0.973);
+                Rect(M, y - 12, iw, 18, true);
+                Fill(0.361, 0.42, 0.4);
+                Text(M + 4, y, "F2", 8, "TIME");
+                for (int c = 0; c < cols2.Count; c++) Text(M + 120 + c * cw + 4, y, "F2", 8, Trim(data.Series[cols2[c]].Label, (int)(cw / 4.6)).ToUpperInvariant());
+                y += 16;
+                for (int i = start2; i < Math.Min(rows, start2 + perPage); i++)
+                {
+                    var r = data.Rows[a + i];
+                    if ((i & 1) == 1) { Fill(0.984, 0.988, 0.988); Rect(M, y - 10, iw, 14, true); }
+                    Fill(0.29, 0.353, 0.333);
+                    Text(M + 4, y, "F3", 8.5, r.Time.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture));
+                    Fill(0.051, 0.082, 0.075);
+                    for (int c = 0; c < cols2.Count; c++)
+                    {
+                        int s = cols2[c];
+                        // A row shorter than this series leaves the cell blank.
+                        if (s >= r.Values.Length) continue;
+                        Text(M + 120 + c * cw + 4, y, "F3", 8.5, PlotData.Fmt(r.Values[s]));
+                    }
+                    y += 14;
+                }
+            }
+
+            // Footers are drawn last because "of N" needs the final page count.
+            for (int i = 0; i < pages.Count; i++) { cur = pages[i]; Footer(i + 1, pages.Count); }
+        }
+
+        /// <summary>Strips float representation noise (0.15000000596) before printing.</summary>
+        private static double Round(double v) => Math.Round(v, 6);
+
+        /// <summary>
+        /// Keeps n - 1 characters plus ".", so Trim("Temperature", 5) gives "Temp.". At least one
+        /// character is always kept.
+        /// </summary>
+        private static string Trim(string s, int n) => s.Length <= n ? s : s.Substring(0, Math.Max(1, n - 1)) + ".";
+
+        private static string FormatDuration(TimeSpan d)
+        {
+            // Whole days fold into the hours count, so 26 h prints as "26 h …". For example, 3725
+            // s gives "1 h 2 min 5 s", and 42.37 s gives "42.4 s".
+            if (d.TotalHours >= 1) return (int)d.TotalHours + " h " + d.Minutes + " min " + d.Seconds + " s";
+            if (d.TotalMinutes >= 1) return d.Minutes + " min " + d.Seconds + " s";
+            return d.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s";
+        }
+
+        private void Save(string path)
+        {
+            // Code page 1252 is WinAnsi, one byte per character. Content string lengths in bytes
+            // then equal their character counts. On .NET this code page is only available once the
+            // code-pages encoding provider is registered.
+            var enc = Encoding.GetEncoding(1252);
+            var out_ = new MemoryStream();
+            var offsets = new List<long>();
+            void W(string s) { var b = enc.GetBytes(s); out_.Write(b, 0, b.Length); }
+            // Pads missing entries with 0 so that offsets[n - 1] always belongs to object n,
+            // whatever order objects are written in.
+            void Obj(int n, string body) { while (offsets.Count < n) offsets.Add(0); offsets[n - 1] = out_.Position; W(n + " 0 obj\n" + body + "\nendobj\n"); }
+
+            // The second line holds bytes above 127, which marks the file as binary to readers and
+            // transfer tools.
+            W("%PDF-1.4\n%âãÏÓ\n");
+            int firstPage = 7; // 1 catalog, 2 pages, 3 font, 4 bold, 5 mono, 6 image, then content,page pairs
+            var kids = new StringBuilder();
+            // Page dictionaries take the odd numbers 8, 10, 12, …, and their content streams the
+            // even numbers before them.
+            foreach (var _ in pages) kids.Append(firstPage + pages.IndexOf(_) * 2 + 1).Append(" 0 R ");
+            Obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
+            Obj(2, "<< /Type /Pages /Kids [" + kids + "] /Count " + pages.Count + " >>");
+            Obj(3, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+            Obj(4, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>");
+            Obj(5, "<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>");
+            while (offsets.Count < 6) offsets.Add(0);
+            // The image stream is binary, so it is written raw rather than through W's text
+            // encoding.
+            offsets[5] = out_.Position;
+            var zimg = EspLoader.Zlib(image);
+            W("6 0 obj\n<< /Type /XObject /Subtype /Image /Width " + imageW + " /Height " + imageH +
+              " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " + zimg.Length + " >>\nstream\n");
+            out_.Write(zimg, 0, zimg.Length);
+            W("\nendstream\nendobj\n");
+            for (int i = 0; i < pages.Count; i++)
+            {
+                // For the first page, object 7 is the content stream and object 8 is the Page
+                // dictionary that Kids refers to.
+                int page = firstPage + i * 2, content = page + 1;
+                var body = enc.GetBytes(pages[i].ToString());
+                // content stream
+                while (offsets.Count < page) offsets.Add(0);
+                offsets[page - 1] = out_.Position;
+                W(page + " 0 obj\n<< /Length " + body.Length + " >>\nstream\n");
+                out_.Write(body, 0, body.Length);
+                W("\nendstream\nendobj\n");
+                Obj(content, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + N(PW) + " " + N(PH) + "] /Contents " + page + " 0 R /Resources << /Font << /F1 3 0 R /F2 4 0 R /F3 5 0 R >> /XObject << /Im1 6 0 R >> >> >>");
+            }
+            var xref = out_.Position;
+            var x = new StringBuilder();
+            // Object 0 is the mandatory free entry, so the table has offsets.Count + 1 rows.
+            x.Append("xref\n0 ").Append(offsets.Count + 1).Append("\n0000000000 65535 f \n");
+            // Each entry must be exactly 20 bytes: 10 digits, a space, 5 digits, a space, 'n', a
+            // space and '\n'.
+            foreach (var o in offsets) x.Append(o.ToString("D10")).Append(" 00000 n \n");
+            x.Append("trailer\n<< /Size ").Append(offsets.Count + 1).Append(" /Root 1 0 R /Info << /Producer (SerialWizard) /Title (Serial data report) >> >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            W(x.ToString());
+            File.WriteAllBytes(path, out_.ToArray());
+        }
+    }
+}
