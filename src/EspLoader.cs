@@ -3,8 +3,6 @@ using System.IO.Ports;
 
 namespace SerialMon;
 
-internal class EspException:Exception { public EspException(string msg):base(msg) {} }
-
 /// <summary>
 /// One image to flash, with its Data placed at Offset.
 /// </summary>

@@ -367,7 +367,7 @@ public partial class MainWindow : Window
             renderer.ObeyClear = AnsiChk.IsChecked == true;
             renderer.BytesPerLine = (int)PerLineSlider.Value;
             renderer.GapMs = (int)GapSlider.Value;
-            bool tabular = renderer.Mode != Mode.Ascii && renderer.Mode != Mode.Utf8;
+            bool tabular = renderer.Mode != Mode.Ascii && renderer.Mode != Mode.TextUtf8;
             PerLineSlider.IsEnabled = tabular;
             PerLineSlider.Opacity = tabular ? 1.0 : 0.4;
             PerLineVal.Text = ((int)PerLineSlider.Value).ToString(CultureInfo.InvariantCulture);

@@ -435,8 +435,8 @@ namespace SerialMon
         void BindPlot()
         {
             chart = new PlotChart { Data = plot };
-            chart.Options.Mono = (FontFamily)Application.Current!.FindResource("Mono")!;
-            chart.Options.Sans = (FontFamily)Application.Current!.FindResource("Sans")!;
+            chart.Options.Mono = (FontFamily)Application.Current!.FindResource("MonoFont")!;
+            chart.Options.Sans = (FontFamily)Application.Current!.FindResource("UiFont")!;
             ChartHost.Child = chart;
             foreach (StackPanel group in new[] { WindowPanel, LayoutPanel })
                 foreach (var child in group.Children)

@@ -270,7 +270,7 @@ public partial class MainWindow
         string? name = SelectedPortName();
         if (name == null) throw new ModbusException("pick a serial port in the sidebar");
         // The sidebar connection is closed before the same serial port is opened for RTU.
-        if (port != null) Disconnect();
+        if (port != null) Disconnect(null);
         reconnectName = null;
         var sp = MakePort(name);
         // A permission failure is turned into the platform hint, and the port is disposed first.

@@ -6,6 +6,8 @@ namespace SerialMon {
   internal static class Program {
     [STAThread]
     public static int Main(string[] args) {
+      // PdfReport writes WinAnsi text through code page 1252, which needs this provider.
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
       // Headless modes are matched before any GUI setup, on exact argument counts, so a malformed
       // command line falls through and starts the desktop app instead.
       if (args.Length == 2 && args[0] == "--selftest") {
@@ -170,9 +172,9 @@ namespace SerialMon {
         // The bootloader offset depends on the chip and falls back to ESP32-S3 when the chip is
         // unknown. Any unrecognised kind is placed at the application offset 0x10000.
         uint offset = kind == EspLoader.ImageKind.Bootloader ? (uint)EspLoader.BootloaderOffsetFor(chip >= 0 ? name : "ESP32-S3")
-                    : kind == EspLoader.ImageKind.Merged ? 0
-                    : kind == EspLoader.ImageKind.PartitionTable ? 0x8000
-                    : kind == EspLoader.ImageKind.OtaData ? 0xE000 : 0x10000;
+                    : kind == EspLoader.ImageKind.Merged ? 0u
+                    : kind == EspLoader.ImageKind.PartitionTable ? 0x8000u
+                    : kind == EspLoader.ImageKind.OtaData ? 0xE000u : 0x10000u;
         log.AppendLine(Path.GetFileName(args[i]) + "  size=" + data.Length + "  kind=" + kind + "  chip=" + name + "  offset=0x" + offset.ToString("X"));
       }
       File.WriteAllText(args[1], log.ToString());
@@ -192,7 +194,7 @@ namespace SerialMon {
         using (var port = new System.IO.Ports.SerialPort(portName, 115200) { ReadBufferSize = 65536, WriteTimeout = 5000 }) {
           port.Open();
           var esp = new EspLoader(port, usbJtag, line, () => false);
-          esp.Connect(enterBootloader: true);
+          esp.Connect(autoReset: true);
           line($"Chip: {esp.Describe()}, MAC {esp.ReadMac() ?? "?"}");
           esp.HardReset();
           // Reading stops after 1.5 s or after 1.5 s of silence. Each byte becomes one char, so

@@ -65,7 +65,7 @@ internal class Renderer
         bool gap = any && (c.Start - lastEnd).TotalMilliseconds > GapMs;
         if (txChange && !atLineStart) { CloseByteLine(sb); NewLine(sb); }
 
-        if (Mode == Mode.Text || Mode == Mode.Ascii) RenderText(c, sb);
+        if (Mode == Mode.TextUtf8 || Mode == Mode.Ascii) RenderText(c, sb);
         else RenderBytes(c, sb, gap || txChange);
 
         any = true; lastTx = c.Tx; lastEnd = c.End;
@@ -74,7 +74,7 @@ internal class Renderer
     private void RenderText(Chunk c, StringBuilder sb)
     {
         string text;
-        if (Mode == Mode.Text)
+        if (Mode == Mode.TextUtf8)
         {
             char[] chars = new char[dec.GetCharCount(c.Data, 0, c.Data.Length)];
             dec.GetChars(c.Data, 0, c.Data.Length, chars, 0);
@@ -97,7 +97,7 @@ internal class Renderer
 
         foreach (char ch in text)
         {
-            if (Mode == Mode.Text)
+            if (Mode == Mode.TextUtf8)
             {
                 // ANSI/VT escape sequences: ESC "[" params... final-byte (CSI), and bare ESC c (RIS).
                 // Only erasures are acted on (we don't emulate cursor motion), in keeping with the
