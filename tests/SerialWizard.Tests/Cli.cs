@@ -7,13 +7,14 @@ static class Cli
 {
     public static readonly string Dll = typeof(App).Assembly.Location;
 
-    public static Process Start(params string[] args)
+    // The test host's environment, with the modem-line stand-in preloaded, is handed on.
+    public static Process Start(params string[] args) => Start(Dll, args);
+
+    public static Process Start(string dll, string[] args)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Dll);
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        psi.ArgumentList.Add(dll);
         foreach (var a in args) psi.ArgumentList.Add(a);
-        var preload = Environment.GetEnvironmentVariable("SERIALWIZARD_PRELOAD");
-        if (!string.IsNullOrEmpty(preload)) psi.Environment["LD_PRELOAD"] = preload;
         return Process.Start(psi)!;
     }
 

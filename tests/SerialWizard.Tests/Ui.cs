@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 
 namespace SerialMon.Tests;
@@ -26,4 +28,8 @@ static class Ui
     }
 
     public static void Wait(int ms) => Until(() => false, ms);
+
+    public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static string[] Lines(MainWindow w) => w.OutBox.Text.Replace("\r", "").Split('\n');
 }

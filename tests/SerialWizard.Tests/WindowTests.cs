@@ -37,8 +37,7 @@ public class WindowTests
         w.StartDemo();
         Assert.True(Ui.Until(() => w.OutBox.Text.Contains("pressure:")));
         w.TabPlot.IsChecked = true;
-        Assert.True(Ui.Until(() => w.Legend.Children.Count == 4));
-        Assert.False(w.PlotEmpty.IsVisible);
+        Assert.True(Ui.Until(() => w.Legend.Children.Count == 4 && !w.PlotEmpty.IsVisible));
         w.Close();
     }
 
