@@ -96,7 +96,7 @@ public class SerialTests
     }
 
     /// <summary>A bootloader, a partition table and an application built for one chip.</summary>
-    static (string Path, int Offset)[] Firmware(string dir, byte chip, int appSize = 0x18000)
+    internal static (string Path, int Offset)[] Firmware(string dir, byte chip, int appSize = 0x18000)
     {
         var rnd = new Random(1);
         byte[] Image(int size, bool app)

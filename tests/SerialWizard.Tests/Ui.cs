@@ -11,6 +11,7 @@ static class Ui
     {
         File.Delete(Platform.SettingsPath());
         var w = new MainWindow();
+        Picker.Attach(w);
         w.Show();
         return w;
     }
@@ -30,6 +31,21 @@ static class Ui
     public static void Wait(int ms) => Until(() => false, ms);
 
     public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Sets a box as a click does, and raises the click its handler listens to.</summary>
+    public static void Check(CheckBox c, bool on)
+    {
+        c.IsChecked = on;
+        c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    /// <summary>Hands bytes to the receive path, as the port's handler and the demo do.</summary>
+    public static void Feed(MainWindow w, string text, DateTime? at = null)
+        => Inner.Get<System.Collections.Concurrent.ConcurrentQueue<KeyValuePair<DateTime, byte[]>>>(w, "rxQueue")
+            .Enqueue(new(at ?? DateTime.Now, System.Text.Encoding.UTF8.GetBytes(text)));
+
+    /// <summary>Lets the 40 ms receive timer drain what was fed.</summary>
+    public static void Drain() => Wait(150);
 
     public static string[] Lines(MainWindow w) => w.OutBox.Text.Replace("\r", "").Split('\n');
 }
