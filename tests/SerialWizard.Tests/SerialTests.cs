@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 
 namespace SerialMon.Tests;
 
@@ -34,6 +36,10 @@ public class SerialTests
         Assert.Contains("TX> ABC", Ui.Lines(w));
         // The board echoes what reached it.
         Assert.True(Ui.Until(() => Ui.Lines(w).Contains("hello") && Ui.Lines(w).Contains("ABC")));
+        // Up and Down walk the send history from the newest entry.
+        w.SendBox.Focus();
+        var keys = new[] { PhysicalKey.ArrowUp, PhysicalKey.ArrowUp, PhysicalKey.ArrowDown, PhysicalKey.ArrowDown };
+        Assert.Equal(new[] { "41 42 0x43", "hello", "41 42 0x43", "" }, keys.Select(k => { w.KeyPressQwerty(k, RawInputModifiers.None); return w.SendBox.Text; }));
 
         Ui.Click(w.ConnectBtn);
         Assert.Equal("Connect", w.ConnectText.Text);
