@@ -14,8 +14,9 @@ internal class TcpTransport : ModbusTransport
         TimeoutMs = timeoutMs;
         client = new TcpClient { NoDelay = true };
         var connect = client.ConnectAsync(host, port);
-        // Wait at least 2 s to connect even when the reply timeout is shorter.
-        if (!connect.Wait(Math.Max(timeoutMs, 2000))) { client.Dispose(); throw new ModbusException("could not connect to " + host + ":" + port + " (timeout)"); }
+        // Wait at least 2 s to connect even when the reply timeout is shorter. The wait handle, unlike
+        // Wait, does not throw when the connect fails, so a refusal reaches the IsFaulted message.
+        if (!((IAsyncResult)connect).AsyncWaitHandle.WaitOne(Math.Max(timeoutMs, 2000))) { client.Dispose(); throw new ModbusException("could not connect to " + host + ":" + port + " (timeout)"); }
         if (connect.IsFaulted) { client.Dispose(); throw new ModbusException("could not connect to " + host + ":" + port + ": " + connect.Exception!.GetBaseException().Message); }
         stream = client.GetStream();
     }

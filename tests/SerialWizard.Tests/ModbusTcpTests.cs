@@ -104,8 +104,17 @@ public class ModbusTcpTests
         Ui.Click(w.MbPollBtn);
         Assert.Equal(("Stop", "● polling", "Modbus TCP · 127.0.0.1:" + slave.Port), (w.MbPollText.Text, w.MbTagText.Text, w.StatusText.Text));
         Assert.True(Ui.Until(() => plot.Rows.Count >= 4));
+        // while polling, a write is handed to the poll thread
+        Write(w, 0, 40, "4321");
+        Assert.Equal(4321, slave.Registers(40, 1)[0]);
         Ui.Click(w.MbPollBtn);
         Assert.True(Ui.Until(() => w.MbPollText.Text == "Start polling"));
+
+        // a device that goes away stops the polling with the cause
+        Ui.Click(w.MbPollBtn);
+        slave.Dispose();
+        Assert.True(Ui.Until(() => w.MbPollText.Text == "Start polling"));
+        Assert.StartsWith("Modbus stopped: ", w.StatusText.Text);
         w.Close();
     }
 
@@ -158,6 +167,8 @@ public class ModbusTcpTests
         ((CheckBox)((Grid)((StackPanel)((Border)w.MbPolls.Children[0]).Child!).Children[0]).Children[0]).IsChecked = true;
         w.MbTcpPort.Text = "70000";
         Start("bad TCP port");
+        w.MbTcpPort.Text = "1";
+        Start("could not connect to 127.0.0.1:1: Connection refused");
         w.MbTcpPort.Text = slave.Port.ToString();
         w.MbHost.Text = " ";
         Start("enter the device's IP address or host name");

@@ -130,8 +130,11 @@ public class SerialTests
         var w = Ui.Open();
         board.Select(w);
         w.TabFlash.IsChecked = true;
+        ((RadioButton)w.ResetPanel.Children[1]).IsChecked = true;
         Ui.Click(w.DetectBtn);
         Assert.True(Ui.Until(() => w.FlashStage.Text == "Chip detected", 20000), w.FlashLog.Text);
+        Assert.Contains("Hold BOOT and tap RESET now", w.FlashLog.Text);
+        ((RadioButton)w.ResetPanel.Children[0]).IsChecked = true;
         Assert.Equal("ESP32-C6 (rev v0.1)  ·  MAC 60:55:f9:00:0d:42", w.ChipInfo.Text);
 
         var files = Firmware(dir, 13);
