@@ -22,6 +22,14 @@ public class SerialTests
         Assert.Equal(board.Port.Substring(5) + " · 9600 · 8N1", w.StatusText.Text);
         Assert.True(Ui.Until(() => w.OutBox.Text.Contains("temp:")));
         Assert.True(Ui.Until(() => Inner.Get<PlotData>(w, "plot").Series.Exists(s => s.Label == "hum (%)")));
+        // the baud rate changes in place; text that is no rate goes back to the port's
+        w.BaudBox.Focus();
+        foreach (var baud in new[] { "19200", "fast" })
+        {
+            w.BaudBox.Text = baud;
+            w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        }
+        Assert.Equal(("19200", board.Port.Substring(5) + " · 19200 · 8N1"), (w.BaudBox.Text, w.StatusText.Text));
 
         w.EchoChk.IsChecked = true;
         w.SendBox.Text = "hello";
@@ -232,6 +240,14 @@ public class SerialTests
         ReadOnce(w);
         Assert.StartsWith("⚠ CRC error in reply", Cell(w, 0, 3));
         Assert.Equal("2", w.MbErrText.Text);
+
+        // continuous polling holds the sidebar's port until it stops
+        PollField(w, 1).Text = "1";
+        Ui.Click(w.MbPollBtn);
+        Assert.False(w.PortBox.IsEnabled || w.ConnectBtn.IsEnabled);
+        Assert.True(Ui.Until(() => int.Parse(w.MbOkText.Text) >= 6));
+        Ui.Click(w.MbPollBtn);
+        Assert.True(Ui.Until(() => w.PortBox.IsEnabled && w.ConnectBtn.IsEnabled));
         w.Close();
     }
 }
