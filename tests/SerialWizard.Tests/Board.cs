@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 
 namespace SerialMon.Tests;
 
@@ -30,14 +29,4 @@ sealed class Board : IDisposable
         w.PortBox.Items.Add(new PortItem { Name = Port, Label = Port });
         w.PortBox.SelectedIndex = w.PortBox.Items.Count - 1;
     }
-}
-
-// The window's private parts that a picker, a drop or a file dialog would reach.
-static class Inner
-{
-    public static object Call(object o, string name, params object[] args)
-        => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(o, args);
-
-    public static T Get<T>(object o, string name)
-        => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
 }

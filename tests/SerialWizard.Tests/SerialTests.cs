@@ -146,7 +146,7 @@ public class SerialTests
         Assert.Equal("ESP32-C6 (rev v0.1)  ·  MAC 60:55:f9:00:0d:42", w.ChipInfo.Text);
 
         var files = Firmware(dir, 13);
-        Inner.Call(w, "AddImages", new object[] { files.Select(f => f.Path).ToArray() });
+        Ui.AddImages(w, files.Select(f => f.Path).ToArray());
         Ui.Click(w.FlashBtn);
         Assert.True(Ui.Until(() => w.FlashStage.Text == "Done", 30000), w.FlashLog.Text);
         Assert.Contains("Hash of data verified", w.FlashLog.Text);
@@ -169,14 +169,14 @@ public class SerialTests
         using var board = new Board("esp", "ESP32-C6", "--flash", flashFile);
         var w = Ui.Open();
         board.Select(w);
-        Inner.Call(w, "AddImages", new object[] { Firmware(dir, 13).Select(f => f.Path).ToArray() });
+        Ui.AddImages(w, Firmware(dir, 13).Select(f => f.Path).ToArray());
         ((RadioButton)w.ChipPanel.Children[2]).IsChecked = true;   // ESP32-S3
         Ui.Click(w.FlashBtn);
         Assert.True(Ui.Until(() => w.FlashStage.Text == "Failed", 20000), w.FlashLog.Text);
         Assert.Equal("ESP32-S3 is selected, but the board is an ESP32-C6.", w.FlashDetail.Text);
 
         ((RadioButton)w.ChipPanel.Children[0]).IsChecked = true;   // Auto, and firmware for an ESP32-C3
-        Inner.Call(w, "AddImages", new object[] { Firmware(dir, 5).Select(f => f.Path).ToArray() });
+        Ui.AddImages(w, Firmware(dir, 5).Select(f => f.Path).ToArray());
         Ui.Click(w.FlashBtn);
         Assert.True(Ui.Until(() => w.FlashStage.Text == "Failed", 20000), w.FlashLog.Text);
         Assert.Equal("bootloader.bin was built for ESP32-C3, but the board is an ESP32-C6.", w.FlashDetail.Text);
@@ -191,7 +191,7 @@ public class SerialTests
         using var board = new Board("esp", "ESP32-C6");
         var w = Ui.Open();
         board.Select(w);
-        Inner.Call(w, "AddImages", new object[] { Firmware(dir, 13, 0x200000).Select(f => f.Path).ToArray() });
+        Ui.AddImages(w, Firmware(dir, 13, 0x200000).Select(f => f.Path).ToArray());
         Ui.Click(w.FlashBtn);
         Assert.True(Ui.Until(() => w.FlashStage.Text == "Writing app.bin", 20000), w.FlashLog.Text);
         Ui.Click(w.CancelFlashBtn);

@@ -21,7 +21,7 @@ public class SettingsTests
         Pick(w.ModePanel, 3);
         (w.PerLineSlider.Value, w.GapSlider.Value, w.FontSlider.Value) = (24, 250, 16);
         Pick(w.WindowPanel, 4); Pick(w.LayoutPanel, 2);
-        Inner.Call(w, "AddImages", new object[] { new[] { image } });
+        Ui.AddImages(w, new[] { image });
         Pick(w.ChipPanel, 7); Pick(w.ResetPanel, 1);
         (w.FlashBaudBox.SelectedItem, w.VerifyChk.IsChecked, w.ThenMonitorChk.IsChecked) = ("460800", false, false);
         Pick(w.MbModePanel, 1);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -47,5 +48,20 @@ static class Ui
     /// <summary>Lets the 40 ms receive timer drain what was fed.</summary>
     public static void Drain() => Wait(150);
 
+    /// <summary>Adds firmware through the Add button's file picker.</summary>
+    public static void AddImages(MainWindow w, IEnumerable<string> paths)
+    {
+        Picker.Answers.Enqueue(paths.ToArray());
+        Click(w.AddImageBtn);
+        Assert.True(Until(() => Picker.Answers.Count == 0));
+    }
+
     public static string[] Lines(MainWindow w) => w.OutBox.Text.Replace("\r", "").Split('\n');
+}
+
+// The window's private state, read where nothing on screen shows it.
+static class Inner
+{
+    public static T Get<T>(object o, string name)
+        => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
 }
