@@ -19,7 +19,6 @@ class Picker : DispatchProxy
 
     protected override object Invoke(MethodInfo m, object[] args) => m.Name switch
     {
-        "get_CanOpen" or "get_CanSave" => true,
         "SaveFilePickerAsync" => Task.FromResult(Answers.Count > 0 ? File(Answers.Dequeue()[0]) : null),
         "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>((Answers.Count > 0 ? Answers.Dequeue() : []).Select(File).ToList()),
         _ => throw new NotSupportedException(m.Name),
@@ -33,7 +32,6 @@ class Picker : DispatchProxy
         {
             "get_Path" => new Uri(Path),
             "get_Name" => System.IO.Path.GetFileName(Path),
-            "Dispose" => null,
             _ => throw new NotSupportedException(m.Name),
         };
     }
