@@ -251,6 +251,9 @@ namespace SerialMon
             // selection.
             OutBox.TextArea.SelectionForeground = null;
             OutBox.TextArea.Caret.CaretBrush = new SolidColorBrush(Color.Parse("#5EF2A8"));
+            // The editor's default lets it scroll nearly a viewport past the last line; the monitor's
+            // bottom (AtBottom, ScrollOutToEnd) is the last line.
+            OutBox.Options.AllowScrollBelowDocument = false;
             FlashLog.TextArea.SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 94, 242, 168));
 
             // Settings are saved first. Then the Modbus loop is told to stop before the port is

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -80,6 +81,39 @@ public class MonitorTests
         Assert.DoesNotContain("held", w.OutBox.Text);
         Ui.Check(w.FreezeChk, false);
         Assert.Equal("b\r\nheld\r\n", w.OutBox.Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ViewFollowsNewLinesOnlyWhileAtTheBottom()
+    {
+        var w = Ui.Open();
+        int n = 0;
+        void Lines(int chunks)
+        {
+            for (int i = 0; i < chunks; i++) { Ui.Feed(w, string.Concat(Enumerable.Range(0, 5).Select(_ => "line " + n++ + "\r\n"))); Ui.Drain(); }
+        }
+        // Document line n holds the newest text, "line n-1"; shown means wholly inside the view.
+        bool Shown(int line)
+        {
+            var view = w.OutBox.TextArea.TextView;
+            view.EnsureVisualLines();
+            double top = view.GetVisualTopByDocumentLine(line) - w.OutBox.VerticalOffset;
+            return top >= 0 && top + view.DefaultLineHeight <= w.OutBox.ViewportHeight + 1;
+        }
+        var wheelAt = w.OutBox.TranslatePoint(new Point(100, 100), w)!.Value;
+        Lines(12);
+        Assert.True(Shown(n), "newest line shown");
+        w.MouseWheel(wheelAt, new Vector(0, 3));
+        Ui.Wait(50);
+        double held = w.OutBox.VerticalOffset;
+        Lines(2);
+        Assert.Equal(held, w.OutBox.VerticalOffset);
+        Assert.False(Shown(n));
+        w.MouseWheel(wheelAt, new Vector(0, -100));
+        Ui.Wait(50);
+        Lines(2);
+        Assert.True(Shown(n), "follows again at the bottom");
         w.Close();
     }
 
