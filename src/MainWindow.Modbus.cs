@@ -62,6 +62,7 @@ public partial class MainWindow
             ed.TextArea.Foreground = B("#DFF7EA");
             ed.TextArea.SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 94, 242, 168));
         }
+        SetMbUi("idle");
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 
@@ -88,6 +89,8 @@ public class ModbusTcpTests
         Poll(w, 1, 3, 2, 2, ModbusType.F32, name: "p");
         Poll(w, 2, 2, 0, 1, name: "door");
         Poll(w, 3, 3, 999, 5);
+        // the idle look (green, play icon) from the start, as after a poll has ended
+        Assert.Equal(("#ff0b7d4e", new Rect(7, 5, 12, 14)), (w.MbPollBtn.Background.ToString(), w.MbPollIcon.Data?.Bounds));
         ReadOnce(w);
         Assert.Equal(5, w.MbResults.Children.Count);
         Assert.Equal(("u1 HR 0  40001", "t[0]"), (Row(w, 0)[0], Row(w, 0)[1]));
