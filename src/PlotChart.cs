@@ -474,10 +474,13 @@ class PlotChart : Control
         // two device pixels to every pane pixel
         pw = width * 2;
         ph = height * 2;
-        // 192 DPI is twice the 96 DPI baseline, so Draw can work in pane units while the bitmap
-        // gets twice the pixels.
-        using var bmp = new RenderTargetBitmap(new PixelSize(pw, ph), new Vector(192, 192));
+        // A scale of two lets Draw work in pane units while the bitmap gets twice the pixels. It is
+        // pushed rather than set as 192 DPI: in Avalonia 11.3, once a clip has been popped (each
+        // row's series is clipped), the next pushed transform, such as drawn text's, brings a
+        // bitmap's DPI scale in a second time.
+        using var bmp = new RenderTargetBitmap(new PixelSize(pw, ph));
         using (DrawingContext dc = bmp.CreateDrawingContext())
+        using (dc.PushTransform(Matrix.CreateScale(2, 2)))
             Draw(dc, new Size(width, height), data, o);
 
         int stride = pw * 4;

@@ -56,6 +56,27 @@ public class PlotTests
     }
 
     [AvaloniaFact]
+    public void ReportChartDrawsEverySplitRowInItsColour()
+    {
+        var data = new PlotData();
+        var t0 = new DateTime(2026, 1, 1, 12, 0, 0);
+        for (int i = 0; i < 20; i++)
+            data.Feed(System.Text.Encoding.ASCII.GetBytes($"temp:{20 + i % 3} hum:{40 + i} light:{600 + 5 * i}\r\n"), t0.AddSeconds(i));
+        byte[] rgb = PlotChart.RenderRgb(data, new ChartOptions { Light = true }, 1030, 560, out int pw, out int ph);
+        // Auto splits the three into rows, top to bottom: each series' print colour stands in its
+        // own row, wholly below the one before.
+        int above = -1;
+        for (int s = 0; s < 3; s++)
+        {
+            var c = PlotChart.ToColor(PlotData.PrintPalette[s]);
+            var rows = Enumerable.Range(0, pw * ph).Where(p => rgb[3 * p] == c.R && rgb[3 * p + 1] == c.G && rgb[3 * p + 2] == c.B).Select(p => p / pw).ToList();
+            Assert.NotEmpty(rows);
+            Assert.True(rows.Min() > above, data.Series[s].Name);
+            above = rows.Max();
+        }
+    }
+
+    [AvaloniaFact]
     public void RecordingSetsTheRangeThatCsvAndPdfExport()
     {
         var w = Ui.Open();
