@@ -226,7 +226,7 @@ namespace SerialMon
                     Fill(0.051, 0.082, 0.075);
                     Text(62, y, "F2", 12, "Data");
                     Fill(0.408, 0.459, 0.439);
-                    string note = (b - a > 4000 ? "First " + 4000.ToString("N0") + " of " + (b - a).ToString("N0") + " rows. " : "") +
+                    string note = (b - a > 4000 ? "First " + 4000.ToString("N0", CultureInfo.InvariantCulture) + " of " + (b - a).ToString("N0", CultureInfo.InvariantCulture) + " rows. " : "") +
                                   (vis.Count > 6 ? "First 6 series shown. " : "") + "Full data is in the CSV export.";
                     Text(110, y, "F1", 8.5, note);
                     y += 20;
